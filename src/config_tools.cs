@@ -1,0 +1,4 @@
+namespace config_tools
+{
+    public enum Language { CH, EN }
+}
