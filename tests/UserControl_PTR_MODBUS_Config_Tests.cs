@@ -39,6 +39,14 @@ namespace config_tools.Tests
 
         Control field(string name) => window.Controls.Find(name, true)[0];
 
+        static int closed_port()
+        {
+            var closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            closed.Stop();
+            return ((IPEndPoint)closed.LocalEndpoint).Port;
+        }
+
         uint register32(int address) => (uint)device.registers[address] << 16 | device.registers[address + 1];
 
         // presses a button, answers each message box that it opens and returns their captions
@@ -93,6 +101,13 @@ namespace config_tools.Tests
             Assert.Equal(0x7F000002u, register32(3096));
             Assert.Equal(0x7F000003u, register32(3098));
             Assert.Equal(0xFFFFFF00u, register32(3100));
+
+            // an address that parses but is short fails without keeping this device's connection for later presses
+            field("textBox_ip_new").Text = "127.1";
+            Assert.Equal(new[] { "IP Modify" }, press("button_modify_ip"));
+            field("textBox_port").Text = closed_port().ToString();
+            Assert.Single(press("button_read_config"));
+            Assert.Equal("PN:", field("label_pn").Text);
         }
 
         [Fact]
@@ -136,6 +151,11 @@ namespace config_tools.Tests
             Assert.Equal(new[] { "Tare" }, press("button_tare"));
             Assert.Equal(1, device.registers[500]);
             Assert.Equal("14.70", field("textBox_tare").Text);
+
+            // a tare offset that cannot be read is reported, not shown as 0.00
+            field("textBox_port").Text = closed_port().ToString();
+            Assert.Equal(2, press("button_tare").Count);
+            Assert.Equal("14.70", field("textBox_tare").Text);
         }
 
         [Fact]
@@ -161,23 +181,29 @@ namespace config_tools.Tests
         }
 
         [Fact]
-        public void a_failed_connect_shows_one_message_and_clears_the_fields()
+        public void a_failed_connect_or_read_shows_one_message_and_clears_the_fields()
         {
-            var closed = new TcpListener(IPAddress.Loopback, 0);
-            closed.Start();
-            int closed_port = ((IPEndPoint)closed.LocalEndpoint).Port;
-            closed.Stop();
+            // a device that takes the connection but never answers: every read fails
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            string silent_port = ((IPEndPoint)silent.LocalEndpoint).Port.ToString();
             open_window();
-            foreach (string device_ip in new[] { "127.0.0.1", "not an address" })
+            foreach (string[] target in new[] { new[] { "127.0.0.1", closed_port().ToString() }, new[] { "not an address", closed_port().ToString() }, new[] { "127.0.0.1", silent_port } })
             {
-                field("textBox_ip").Text = device_ip;
-                field("textBox_port").Text = closed_port.ToString();
+                field("textBox_ip").Text = target[0];
+                field("textBox_port").Text = target[1];
                 field("textBox_4ma").Text = "1";
                 field("label_pn").Text = "PN:X";
                 Assert.Single(press("button_read_config"));
                 Assert.Equal("", field("textBox_4ma").Text);
                 Assert.Equal("PN:", field("label_pn").Text);
             }
+            silent.Stop();
+
+            // the failed read left no connection open: the next read reaches the device in the fields
+            field("textBox_port").Text = device.port.ToString();
+            Assert.Empty(press("button_read_config"));
+            Assert.Equal("PN:PTR-100-G", field("label_pn").Text);
         }
 
         [Fact]
