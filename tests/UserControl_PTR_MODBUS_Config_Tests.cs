@@ -213,11 +213,11 @@ namespace config_tools.Tests
             Assert.Equal(new[] { "重启" }, press("button_restart", DialogResult.Cancel));
             Assert.Equal(0, device.registers[3300]);
 
-            MethodInfo modbus_error_lague = typeof(UserControl_PTR_MODBUS_Config).GetMethod("modbus_error_lague", BindingFlags.NonPublic | BindingFlags.Instance);
+            MethodInfo modbus_error_language = typeof(UserControl_PTR_MODBUS_Config).GetMethod("modbus_error_language", BindingFlags.NonPublic | BindingFlags.Instance);
             string[] chinese = { "⾮法功能", "⾮法数据地址", "⾮法数据值", "从站设备故障", "确认" };
             string[] english = { "illegal function code", "illegal data address", "illegal data value", "slave device fault", "acknowledge" };
-            Assert.Equal(english, chinese.Select(name => modbus_error_lague.Invoke(window.Controls[0], new object[] { 1u, name })));
-            Assert.Equal(chinese, chinese.Select(name => modbus_error_lague.Invoke(window.Controls[0], new object[] { 0u, name })));
+            Assert.Equal(english, chinese.Select(name => modbus_error_language.Invoke(window.Controls[0], new object[] { 1u, name })));
+            Assert.Equal(chinese, chinese.Select(name => modbus_error_language.Invoke(window.Controls[0], new object[] { 0u, name })));
         }
     }
 }
